@@ -45,8 +45,8 @@ namespace ConsoleAppTest
                         // text starts null, so appending "Server" or "Client" yields just that
                         // word for non-CLM processes and "CLM Server" or "CLM Client" otherwise.
                         if (info.IsCLM) text = "CLM ";
-                        if (info.ServerType) text += "Server"; else text += "Client";
-                        Console.Out.WriteLine(String.Format("\t* {0}{1}{2}: {3} - ({4}) pid: {5}", text, info.ServerType ? " listening on port " : " using port ", info.Port, info.ProcessName, info.ProcessPath, info.ProcessId));
+                        if (info.IsServer) text += "Server"; else text += "Client";
+                        Console.Out.WriteLine(String.Format("\t* {0}{1}{2}: {3} - ({4}) pid: {5}", text, info.IsServer ? " listening on port " : " using port ", info.Port, info.ProcessName, info.ProcessPath, info.ProcessId));
                     }
                 }
 

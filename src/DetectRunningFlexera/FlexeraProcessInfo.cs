@@ -7,6 +7,6 @@ namespace DetectRunningFlexera
     {
         public string ProcessName, ProcessPath, ServiceDependOn;
         public int ProcessId, Port;
-        public bool ServerType, IsCLM, IsRemoteProcess, IsWindowsService;
+        public bool IsServer, IsCLM, IsRemoteProcess, IsWindowsService;
     }
 }

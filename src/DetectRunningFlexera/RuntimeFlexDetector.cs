@@ -27,13 +27,13 @@ namespace DetectRunningFlexera
                     int localPort = Int32.Parse(row.Groups[2].Value), foreignPort = Int32.Parse(row.Groups[4].Value);
                     FlexeraProcessInfo info = new FlexeraProcessInfo();
                     info.ProcessId = Int32.Parse(row.Groups[6].Value);
-                    if (state == "LISTENING" && localPort / 10 == 2700) info.ServerType = true;
+                    if (state == "LISTENING" && localPort / 10 == 2700) info.IsServer = true;
                     else if (state == "ESTABLISHED" && foreignPort / 10 == 2700) localPort = foreignPort;
                     else if (state == "ESTABLISHED" && localPort / 10 == 2700 && foreign != local) info.IsRemoteProcess = true;
                     else continue;
                     info.Port = localPort;
                     // Listed once, however many rows show it.
-                    if (!listed.Add(String.Format("{0} {1} {2} {3}", info.ProcessId, localPort, info.ServerType, info.IsRemoteProcess ? foreign : ""))) continue;
+                    if (!listed.Add(String.Format("{0} {1} {2} {3}", info.ProcessId, localPort, info.IsServer, info.IsRemoteProcess ? foreign : ""))) continue;
 
                     Process process = Process.GetProcessById(info.ProcessId);
                     info.ProcessName = process.ProcessName;
